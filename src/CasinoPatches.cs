@@ -83,6 +83,16 @@ internal static partial class CasinoPatches
     }
 
     /// <summary>
+    /// Keeps the sender of an RPC that is being handled already, for RpcExit to put back, and sets
+    /// sender to the client that sent this one.
+    /// </summary>
+    private static void RpcEnter(__RpcParams __2, out ulong? __state)
+    {
+        __state = sender;
+        sender = __2.Server.Receive.SenderClientId;
+    }
+
+    /// <summary>
     /// As a finalizer this runs even when the handler throws, so the saved sender is always put
     /// back.
     /// </summary>
