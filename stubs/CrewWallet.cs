@@ -32,19 +32,19 @@ public static class CrewWallet
 
     /// <summary>Adds the cents to each key's balance; a grant id is applied once.</summary>
     public static bool TryGrantBatch(string grantId, IEnumerable<string> keys, long cents, string saveKey, string payload)
-        => IsActive && keys.All(key => key != null) && !ES3.Load(GrantsKey, SaveFile, new HashSet<string>()).Contains(grantId)
-           && Commit(keys, cents, grantId, saveKey, payload);
+        => IsActive && keys.All(key => key != null) && Commit(keys, cents, grantId, saveKey, payload);
 
     static Dictionary<string, long> Balances() => ES3.Load(BalancesKey, SaveFile, new Dictionary<string, long>());
 
+    /// <summary>Refuses a grant id that was applied already.</summary>
     static bool Commit(IEnumerable<string> keys, long cents, string grantId, string saveKey, string payload)
     {
+        var grants = ES3.Load(GrantsKey, SaveFile, new HashSet<string>());
+        if (grantId != null && !grants.Add(grantId))
+            return false;
         var balances = Balances();
         foreach (var key in keys)
             balances[key] = (balances.TryGetValue(key, out var before) ? before : 0) + cents;
-        var grants = ES3.Load(GrantsKey, SaveFile, new HashSet<string>());
-        if (grantId != null)
-            grants.Add(grantId);
         ES3.Save(saveKey, payload, SaveFile);
         ES3.Save(GrantsKey, grants, SaveFile);
         ES3.Save(BalancesKey, balances, SaveFile);
