@@ -156,7 +156,7 @@ void Deliver(Component atm,Bag entry){
 GameObject spawned=null;
 try{
 var offset=(Vector3)AccessTools.Field(Atm,"spawnOffset").GetValue(atm);
-spawned=CasinoManager.Spawn("ChipBag",offset+new Vector3(UnityEngine.Random.Range(-.6f,.6f),0,UnityEngine.Random.Range(-.3f,.3f)),Quaternion.Euler(0,90,0));
+spawned=CasinoManager.Spawn("ChipBag",atm.transform.position+offset+new Vector3(UnityEngine.Random.Range(-.6f,.6f),0,UnityEngine.Random.Range(-.3f,.3f)),Quaternion.Euler(0,90,0));
 var grabbable=spawned.GetComponent<GrabbableObject>();
 if(!grabbable||!grabbable.NetworkObject||!grabbable.NetworkObject.IsSpawned)throw new InvalidOperationException("Casino bag did not spawn.");Mark(grabbable,entry.Id,entry.Value);CasinoManager.ChipBags.Add(spawned);live.Add(entry.Id,grabbable);delivered.Add(entry.Id);
 foreach(var client in network.ConnectedClientsIds)Publish(client);

@@ -26,7 +26,7 @@ public class CasinoManager : NetworkBehaviour
         }
         else if (spawned.AddComponent(typeof(CasinoManager).Assembly.GetType("LethalCasino.Custom." + name)) is AtmMachine atm)
         {
-            atm.spawnOffset = position + new Vector3(1, 0, 0);
+            atm.spawnOffset = new Vector3(1, 0, 0);
             // The buttons buy chips with scrap, so they start disabled.
             foreach (var amount in new[] { 10, 50, 100 })
             {
@@ -115,7 +115,7 @@ public class AtmMachine : InteractableCasinoComponent
 
     /// <summary>The casino's own purchase: a chip bag of that value.</summary>
     public void BuyChipsServerRpc(NetworkBehaviourReference player, int amount)
-        => CasinoManager.Spawn("ChipBag", spawnOffset, default).GetComponent<GrabbableObject>().SetScrapValue(amount);
+        => CasinoManager.Spawn("ChipBag", transform.position + spawnOffset, default).GetComponent<GrabbableObject>().SetScrapValue(amount);
 }
 
 public class SlotMachine : InteractableCasinoComponent

@@ -85,7 +85,10 @@ public class JobTests
     public void Withdraw_PaysFromTheWalletForABagInTheBook()
     {
         NewHost();
+        atm = Spawn<AtmMachine>();
+        Time.RunFrame(1);
         var bag = Withdraw();
+        Assert.InRange(Vector3.Distance(bag.transform.position, atm.transform.position + atm.spawnOffset), 0, 1);
         Assert.Equal("Casino Wallet: Money bag withdrawn: 50. Cost: 50,00 BM.", Tip);
         Assert.Equal(0, CrewWallet.Balance(Local));
         Assert.Equal(("Money bag", 50), (bag.itemProperties.itemName, bag.scrapValue));
