@@ -3,7 +3,7 @@ using HarmonyLib;
 
 namespace Galtavo.CasinoWallet;
 
-[BepInPlugin("galtavo.casinowallet", "Casino Personal Wallet", "1.1.1")]
+[BepInPlugin(CasinoWalletPlugin.Id, "Casino Personal Wallet", CasinoWalletPlugin.Version)]
 [BepInDependency("mrgrm7.LethalCasino", "1.1.3")]
 public sealed class CasinoWalletLoader : BaseUnityPlugin
 {
@@ -12,7 +12,7 @@ public sealed class CasinoWalletLoader : BaseUnityPlugin
     private void Awake()
     {
         Log = Logger;
-        var harmony = new Harmony("galtavo.casinowallet");
+        var harmony = new Harmony(CasinoWalletPlugin.Id);
         CasinoPatches.Install(harmony);
         // The runtime is created in a prefix on GameNetworkManager.Start, so it exists before that
         // method's own code runs.
