@@ -39,11 +39,11 @@ ManualLogSource Logger=>CasinoWalletLoader.Log;
 public static string Amount(long cents)=>(cents/100m).ToString("0.00",CultureInfo.GetCultureInfo("pl-PL"))+" BM";
 [Serializable]internal sealed class Bag{public string Id="",Owner="";public int Value;}
 [Serializable]internal sealed class Book{public List<Bag> Bags=new List<Bag>();}
-internal static GameNetcodeStuff.PlayerControllerB Local=>GameNetworkManager.Instance?GameNetworkManager.Instance.localPlayerController:null;
-internal static GrabbableObject Held(GameNetcodeStuff.PlayerControllerB player)=>player&&player.ItemSlots!=null&&player.currentItemSlot>=0&&player.currentItemSlot<player.ItemSlots.Length?player.ItemSlots[player.currentItemSlot]:null;
+internal static PlayerControllerB Local=>GameNetworkManager.Instance?GameNetworkManager.Instance.localPlayerController:null;
+internal static GrabbableObject Held(PlayerControllerB player)=>player&&player.ItemSlots!=null&&player.currentItemSlot>=0&&player.currentItemSlot<player.ItemSlots.Length?player.ItemSlots[player.currentItemSlot]:null;
 internal static bool Flag(Component component,string field)=>component&&(bool)AccessTools.Field(component.GetType(),field).GetValue(component);
 internal static bool Locked(GrabbableObject bag)=>bag&&Flag(bag.GetComponent(Scrap),"lockFromGambling");
-internal static bool Gambling(GameNetcodeStuff.PlayerControllerB player)=>player&&Flag(player.GetComponent(CasinoPlayer),"isGambling");
+internal static bool Gambling(PlayerControllerB player)=>player&&Flag(player.GetComponent(CasinoPlayer),"isGambling");
 internal static bool Money(GrabbableObject item)=>item&&item.GetComponent<MoneyBag>()&&!string.IsNullOrEmpty(item.GetComponent<MoneyBag>().Id)&&item.scrapValue>0;
 static void SetField(Component component,string name,object value){if(component)AccessTools.Field(component.GetType(),name).SetValue(component,value);}
 void Awake(){Instance=this;CrewWallet.Attach(gameObject);Logger.LogInfo("Casino Personal Wallet: 1 BM = 1 casino unit; scrap payments disabled.");}
@@ -98,9 +98,9 @@ book=converted;}
 catch(Exception exception){Logger.LogError(exception);}
 return book!=null;
 }
-static GameNetcodeStuff.PlayerControllerB FindPlayer(ulong client)=>StartOfRound.Instance?StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p=>p&&p.isPlayerControlled&&p.actualClientId==client):null;
-static GameNetcodeStuff.PlayerControllerB FindPlayer(string key)=>StartOfRound.Instance?StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p=>p&&p.isPlayerControlled&&CrewWallet.Key(p)==key):null;
-internal void Request(Component atm,GameNetcodeStuff.PlayerControllerB player,int amount){
+static PlayerControllerB FindPlayer(ulong client)=>StartOfRound.Instance?StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p=>p&&p.isPlayerControlled&&p.actualClientId==client):null;
+static PlayerControllerB FindPlayer(string key)=>StartOfRound.Instance?StartOfRound.Instance.allPlayerScripts.FirstOrDefault(p=>p&&p.isPlayerControlled&&CrewWallet.Key(p)==key):null;
+internal void Request(Component atm,PlayerControllerB player,int amount){
 // Only the local player can request, and the ATM must be a spawned network object because its id
 // is what the server receives.
 if(!network||player!=Local||!atm||!atm.GetComponent<NetworkObject>()||!atm.GetComponent<NetworkObject>().IsSpawned)return;ulong atmId=atm.GetComponent<NetworkObject>().NetworkObjectId;
@@ -125,7 +125,7 @@ if(Gambling(player)||Locked(Held(player))){Publish(sender,"Finish your wager bef
 try{if(amount==0)CashIn(sender,player);else if(amount==10||amount==50||amount==100)Withdraw(sender,player,networked.GetComponent(Atm),amount);}
 catch(Exception exception){Logger.LogError(exception);Publish(sender,"Unable to save this exchange. Try again.");}
 }
-void Withdraw(ulong sender,GameNetcodeStuff.PlayerControllerB player,Component atm,int amount){
+void Withdraw(ulong sender,PlayerControllerB player,Component atm,int amount){
 // Withdrawals stop at 4096 bags because a saved book with more is rejected on load.
 RefreshBook();if(book.Bags.Count>=4096){Publish(sender,"Deposit some bags before making another withdrawal.");return;}
 string key=CrewWallet.Key(player);if(key==null){Publish(sender,"Your personal wallet is synchronizing.");return;}
@@ -136,7 +136,7 @@ var next=CopyBook();var entry=new Bag{Id=Guid.NewGuid().ToString("N"),Owner=key,
 if(!CrewWallet.TryPurchase(player,amount*100L,SaveKey,JsonConvert.SerializeObject(next,Json))){Publish(sender,"Insufficient personal funds. Cost: "+Amount(amount*100L)+".");return;}
 book=next;Deliver(atm,entry);Publish(sender,"Money bag withdrawn: "+amount+". Cost: "+Amount(amount*100L)+".");
 }
-void CashIn(ulong sender,GameNetcodeStuff.PlayerControllerB player) {
+void CashIn(ulong sender,PlayerControllerB player) {
 GrabbableObject bag=Held(player);if(!Money(bag)){Publish(sender,"Hold a money bag withdrawn from a casino ATM.");return;}
 // Only the exact object registered in live for this id is accepted. A copy marked on a client with
 // the same id, or a bag locked in a wager, is ignored.
