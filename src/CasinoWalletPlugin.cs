@@ -143,13 +143,13 @@ GrabbableObject bag=Held(player);if(!Money(bag)){Publish(sender,"Hold a money ba
 MoneyBag tag=bag.GetComponent<MoneyBag>();GrabbableObject live;if(!this.live.TryGetValue(tag.Id,out live)||live!=bag||Locked(bag))return;
 RefreshBook();var next=CopyBook();var entry=next.Bags.Find(b=>b.Id==tag.Id);if(entry==null||entry.Value<=0)return;
 int amount=entry.Value;next.Bags.Remove(entry);
-if(!CrewWallet.TryGrantBatch("casino:"+entry.Id,new[]{CrewWallet.Key(player)},(long)amount*100L,SaveKey,JsonConvert.SerializeObject(next,Json))){Publish(sender,"Deposit failed. Your money bag has been kept.");return;}
+if(!CrewWallet.TryGrantBatch("casino:"+entry.Id,new[]{CrewWallet.Key(player)},amount*100L,SaveKey,JsonConvert.SerializeObject(next,Json))){Publish(sender,"Deposit failed. Your money bag has been kept.");return;}
 // Clearing the id and the value makes Money return false for this bag, so it cannot be cashed in
 // twice before the despawn takes effect.
 book=next;this.live.Remove(entry.Id);delivered.Add(entry.Id);tag.Id="";bag.scrapValue=0;
 var manager=FindObjectsOfType<CasinoManager>().FirstOrDefault();
 if(manager)manager.DespawnCasinoItemServerRpc(bag,false);
-Publish(sender,"Deposited into your personal wallet: "+Amount((long)amount*100L)+".");
+Publish(sender,"Deposited into your personal wallet: "+Amount(amount*100L)+".");
 }
 Book CopyBook()=>new Book{Bags=book.Bags.Select(b=>new Bag{Id=b.Id,Owner=b.Owner,Value=b.Value}).ToList()};
 void Deliver(Component atm,Bag entry){
