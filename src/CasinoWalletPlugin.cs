@@ -140,13 +140,13 @@ void CashIn(ulong sender,PlayerControllerB player) {
 GrabbableObject bag=Held(player);if(!Money(bag)){Publish(sender,"Hold a money bag withdrawn from a casino ATM.");return;}
 // Only the exact object registered in live for this id is accepted. A copy marked on a client with
 // the same id, or a bag locked in a wager, is ignored.
-MoneyBag tag=bag.GetComponent<MoneyBag>();GrabbableObject live;if(!this.live.TryGetValue(tag.Id,out live)||live!=bag||Locked(bag))return;
+MoneyBag tag=bag.GetComponent<MoneyBag>();if(!live.TryGetValue(tag.Id,out GrabbableObject registered)||registered!=bag||Locked(bag))return;
 RefreshBook();var next=CopyBook();var entry=next.Bags.Find(b=>b.Id==tag.Id);if(entry==null||entry.Value<=0)return;
 int amount=entry.Value;next.Bags.Remove(entry);
 if(!CrewWallet.TryGrantBatch("casino:"+entry.Id,new[]{CrewWallet.Key(player)},amount*100L,SaveKey,JsonConvert.SerializeObject(next,Json))){Publish(sender,"Deposit failed. Your money bag has been kept.");return;}
 // Clearing the id and the value makes Money return false for this bag, so it cannot be cashed in
 // twice before the despawn takes effect.
-book=next;this.live.Remove(entry.Id);delivered.Add(entry.Id);tag.Id="";bag.scrapValue=0;
+book=next;live.Remove(entry.Id);delivered.Add(entry.Id);tag.Id="";bag.scrapValue=0;
 var manager=FindObjectsOfType<CasinoManager>().FirstOrDefault();
 if(manager)manager.DespawnCasinoItemServerRpc(bag,false);
 Publish(sender,"Deposited into your personal wallet: "+Amount(amount*100L)+".");
